@@ -58,7 +58,7 @@ public static class CustomCommonLinqFiltersExtensions
 
         var notExpr = new CommonLinqExpression
         {
-            ExprRule = { Op = "!", Rule = outExpr }
+            ExprRule = new CommonLinqExpressionRule { Op = "!", Rule = outExpr }
         };
         return notExpr;
     }

@@ -84,7 +84,7 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
                 var spllit = temp.Split(c);
                 // Balanced quotes give an odd part count, e.g. "a'x'b" splits into three parts. An
                 // even count means a quote is unmatched.
-                if (spllit.Length % 2 != 0)
+                if (spllit.Length % 2 == 0)
                     throw new ArgumentException($"Invalid Expression missing {c}open or close{c}", nameof(expressionString));
 
                 for (var i = 0; i < spllit.Length; i++)

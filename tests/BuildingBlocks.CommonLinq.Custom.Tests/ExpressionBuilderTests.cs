@@ -61,6 +61,12 @@ public class ExpressionBuilderTests
         Assert.Equal("Quantity", rule.Field);
         Assert.Equal("OR", mapped.ExprRuleSet.Rules[1].ExprRuleSet.Op);
         Assert.Equal(mapped, NestedSet().MapToCommonLinqExpressionByExpression(X));
+
+        var set = NestedSet();
+        set.IsNot = true;
+        var negated = set.MapToCommonLinqExpression<Item>();
+        Assert.Equal("!", negated.ExprRule.Op);
+        Assert.Equal(mapped, negated.ExprRule.Rule);
     }
 
     [Fact]
@@ -75,12 +81,23 @@ public class ExpressionBuilderTests
         Assert.Equal("-", inner.Op);
         Assert.Equal("Quantity", inner.Rules[0].ExprParam);
         Assert.Equal(1, inner.Rules[1].ExprInt32);
+
+        var quoted = CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "Name == 'Bob'").ExprRuleSet;
+        Assert.Equal("==", quoted.Op);
+        Assert.Equal("Name", quoted.Rules[0].ExprParam);
+        Assert.Equal("Bob", quoted.Rules[1].ExprString);
+        Assert.Equal("a", CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "'a'").ExprChar);
+        Assert.Throws<ArgumentException>(() => CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "Name == 'Bob"));
     }
 
     [Fact]
     public async Task FilterRuleSetRuleBuildsPredicate()
     {
         Assert.Equal([Items[1], Items[2], Items[4]], await Filter(AnyRule("FilterRuleSet", NestedSet())));
+
+        var negated = NestedSet();
+        negated.IsNot = true;
+        Assert.Equal([Items[0], Items[3]], await Filter(AnyRule("FilterRuleSet", negated)));
     }
 
     [Fact]
