@@ -27,17 +27,17 @@ Order[] orders =
     new(3, "Cid", 8m, 5),
     new(4, "Dee", 45m, 4)
 ];
-var filter = args[0].StartsWith('{')
-    ? new CommonLinqExpression
-    {
-        ExprCustomRuleAny = new CommonLinqExpressionCustomRuleAny
-        {
-            Type = "FilterRuleSet", Op = "FilterRuleSet", Value = CommonLinqWrappedAny.Pack(FilterRuleSet.Parser.ParseJson(args[0]))
-        }
-    }
-    : new CommonLinqExpression { ExprCustomRule = new CommonLinqExpressionCustomRuleV1 { Op = "predicate_string", Value = args[0] } };
 try
 {
+    var filter = args[0].StartsWith('{')
+        ? new CommonLinqExpression
+        {
+            ExprCustomRuleAny = new CommonLinqExpressionCustomRuleAny
+            {
+                Type = "FilterRuleSet", Op = "FilterRuleSet", Value = CommonLinqWrappedAny.Pack(FilterRuleSet.Parser.ParseJson(args[0]))
+            }
+        }
+        : new CommonLinqExpression { ExprCustomRule = new CommonLinqExpressionCustomRuleV1 { Op = "predicate_string", Value = args[0] } };
     using var scope = app.Services.CreateScope();
     var order = Expression.Parameter(typeof(Order), "x");
     var predicate = await filter.BuildExpressionAsync(new CommonLinqExpressionBuilderContext(scope.ServiceProvider, order)).ConfigureAwait(false);
