@@ -53,19 +53,20 @@ public static class CommonLinqExpressionBuilderExtensions
 
                 return result ?? throw new NotSupportedException("A rule set without rules is not built.");
             case ExprOneofCase.ExprCustomRule:
-                var ruleBuilder = context.Services.GetServices<ICommonLinqExpressionCustomRuleBuilder>()
-                    .FirstOrDefault(b => b.CanBuildExpression(context, expression.ExprCustomRule))
-                    ?? throw new NotSupportedException($"No builder for the custom rule '{expression.ExprCustomRule.Op}'.");
-                return await ruleBuilder.BuildExpressionAsync(context, expression.ExprCustomRule, cancellationToken).ConfigureAwait(false);
+                return await BuildCustomAsync<IHasCommonLinqExpressionCustomRule>(context.Services.GetServices<ICommonLinqExpressionCustomRuleBuilder>(),
+                    context, expression.ExprCustomRule, expression.ExprCustomRule.Op, cancellationToken).ConfigureAwait(false);
             case ExprOneofCase.ExprCustomRuleAny:
-                var anyBuilder = context.Services.GetServices<ICommonLinqExpressionCustomRuleAnyBuilderService>()
-                    .FirstOrDefault(b => b.CanBuildExpression(context, expression.ExprCustomRuleAny))
-                    ?? throw new NotSupportedException($"No builder for the custom-any rule '{expression.ExprCustomRuleAny.Op}'.");
-                return await anyBuilder.BuildExpressionAsync(context, expression.ExprCustomRuleAny, cancellationToken).ConfigureAwait(false);
+                return await BuildCustomAsync<IHasCommonLinqExpressionCustomRuleAny>(context.Services.GetServices<ICommonLinqExpressionCustomRuleAnyBuilderService>(),
+                    context, expression.ExprCustomRuleAny, expression.ExprCustomRuleAny.Op, cancellationToken).ConfigureAwait(false);
             default:
                 throw new NotSupportedException($"The expression '{expression}' is not supported.");
         }
     }
+
+    private static Task<Expression> BuildCustomAsync<TArgs>(IEnumerable<ICommonLinqExpressionBuilderService<TArgs>> builders,
+        ICommonLinqExpressionBuilderContext context, TArgs args, string op, CancellationToken cancellationToken) =>
+        (builders.FirstOrDefault(b => b.CanBuildExpression(context, args))
+         ?? throw new NotSupportedException($"No builder for the rule '{op}'.")).BuildExpressionAsync(context, args, cancellationToken);
 
     /// <summary>
     ///     Joins two sides with a rule set op; numeric sides of different types meet at the wider one.
