@@ -11,11 +11,12 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
 {
     /// <summary>
     /// The array order sets precedence. A string is split on the first listed operator it contains,
-    /// so earlier entries become outer nodes. For example, "a*b-c" becomes a "-" set of ["a*b",
-    /// "c"], and "a*b" then becomes a "*" set. "&gt;=" and "&lt;=" come before "&gt;" and "&lt;" so
-    /// they are split whole.
+    /// so earlier entries become outer nodes and the loosest-binding operators come first. For
+    /// example, "a*b-c" becomes a "-" set of ["a*b", "c"], and "a*b" then becomes a "*" set. "+"
+    /// comes before "-" so "a-b+c" adds c to a-b. "&gt;=" and "&lt;=" come before "&gt;" and "&lt;"
+    /// so they are split whole.
     /// </summary>
-    private static readonly string[] DEFAULT_OP = ["-", "+", "*", "/", "??", ">=", "<=", "<", ">", "==", "!=", "&&", "||"];
+    private static readonly string[] DEFAULT_OP = ["||", "&&", "==", "!=", ">=", "<=", "<", ">", "??", "+", "-", "*", "/"];
 
     /// <summary>
     /// Expects brackets already resolved into keys; any parentheses left are dropped. Text equal to
@@ -75,7 +76,9 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
 
         if (temp.Contains('\'') || temp.Contains('\"'))
         {
-            foreach (var c in new[] { '\'', '"' })
+            // The quote that opens first is handled first, so quotes of the other kind inside its
+            // literals are not counted.
+            foreach (var c in new[] { '\'', '"' }.OrderBy(q => (uint)temp.IndexOf(q)))
             {
                 if (!temp.Contains(c))
                     continue;
@@ -143,11 +146,12 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
 
                         var keyInDict = $"{keyPrefix}{++countse}";
                         converted.Add(keyInDict, exr);
-                        //append first open with last close
+                        // Every part ends with the "(" that opens the next part; this group drops
+                        // the one that opens it.
                         opens[^1] = opens[^1][0..^1];
                         // Any text after the first ")" is kept, including further ")" that outer
                         // groups close in later passes.
-                        var includeClose = (c1 + " ")[(c1.IndexOf(')') + 1)..];
+                        var includeClose = (c1 + " (")[(c1.IndexOf(')') + 1)..];
                         opens.Add(keyInDict + includeClose);
                     }
                     else
@@ -156,7 +160,8 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
                     }
                 }
 
-                temp = string.Join(" ", opens);
+                // The last part opens nothing, so its "(" is dropped.
+                temp = string.Join(" ", opens)[..^1];
             } while (temp.Contains('('));
         }
 
@@ -168,8 +173,9 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
 
     private static class NumberReplacerV2
     {
-        // lookaround boundaries: left = no preceding word char; right = no following word char
-        private const string L = @"(?<![A-Za-z0-9_])";
+        // lookaround boundaries: left = no preceding word char, and no operand or ")" before it, so
+        // a sign after one is a binary operator; right = no following word char
+        private const string L = @"(?<![A-Za-z0-9_)]\s*)";
         /// <summary>
         /// These lookarounds stop digits inside identifiers and keys, such as "x1" or "expr.C3",
         /// from matching as numbers.

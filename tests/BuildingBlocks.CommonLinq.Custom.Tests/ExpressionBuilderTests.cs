@@ -88,6 +88,13 @@ public class ExpressionBuilderTests
         Assert.Equal("Bob", quoted.Rules[1].ExprString);
         Assert.Equal("a", CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "'a'").ExprChar);
         Assert.Throws<ArgumentException>(() => CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "Name == 'Bob"));
+
+        // "&&" joins the comparisons, "-1" after an operand subtracts, and an apostrophe in a double-quoted string is text.
+        var joined = CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "Price > 20 && Quantity -1 > 0").ExprRuleSet;
+        Assert.Equal("&&", joined.Op);
+        Assert.Equal("-", joined.Rules[1].ExprRuleSet.Rules[0].ExprRuleSet.Op);
+        var apostrophe = CustomCommonLinqLegacyStringMapperExtensions.ConvertLegacyExpression(context, X, "Name == \"O'Brien\"");
+        Assert.Equal("O'Brien", apostrophe.ExprRuleSet.Rules[1].ExprString);
     }
 
     [Fact]
@@ -117,6 +124,9 @@ public class ExpressionBuilderTests
     {
         var formula = Expression.Lambda<Func<Item, decimal>>(await Build(CustomRule("formula_string", "Price * Quantity"), X), X).Compile();
         Assert.Equal([10m, 90m, 250m, 20m, 160m], Items.Select(formula));
+        // A group beside a group that holds a group keeps its brackets, and "+" after "-" adds to the difference.
+        var grouped = Expression.Lambda<Func<Item, decimal>>(await Build(CustomRule("formula_string", "(Price + 1) * ((Quantity + 1) + 2) - 10 + 5"), X), X).Compile();
+        Assert.Equal(39m, grouped(Items[0]));
 
         // "x.Price" is no member path of the source, so the legacy builder parses the predicate.
         Assert.Equal([Items[2], Items[4]], await Filter(CustomRule("predicate_string", "x.Price * x.Quantity > 100")));

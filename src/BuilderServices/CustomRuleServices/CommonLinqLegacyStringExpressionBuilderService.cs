@@ -42,12 +42,12 @@ internal class CommonLinqLegacyStringExpressionBuilderService : AbstractCommonLi
             {
                 // If the string converter throws, the legacy builder is used, but only when the
                 // source is a ParameterExpression. It is exposed to the legacy builder as "x"; for
-                // any other source type, null is returned.
+                // any other source type, the converter's exception is thrown on.
                 if (ctx is ParameterExpression p)
                 {
-                    // Only the exact-case op "predicate_string" takes the condition path; every
+                    // The op "predicate_string", in any case, takes the condition path; every
                     // other accepted op is parsed as a formula.
-                    if (v.Op == "predicate_string")
+                    if (v.Op.Equals("predicate_string", StringComparison.OrdinalIgnoreCase))
                     {
                         return context.Services.GetRequiredService<ILegacyExpressionsBuilderAsAService>()
                             .GetConditionExpressionFromString(
@@ -58,6 +58,8 @@ internal class CommonLinqLegacyStringExpressionBuilderService : AbstractCommonLi
                         .GetFormulaExpressionFromString(
                             new Dictionary<string, ParameterExpression>() { { "x", p } }, v.Value);
                 }
+
+                throw;
             }
         }
 
