@@ -27,7 +27,7 @@ public static class CustomCommonLinqDIExtensions
         // Both any-builders share one interface. Resolving IEnumerable returns both; a single
         // resolve returns the last one registered.
         builder.Services.AddTransient<ICommonLinqExpressionCustomRuleAnyBuilderService, CommonLinqFilterRuleExpressionBuilderService>();
-        builder.Services.AddTransient<ICommonLinqExpressionCustomRuleAnyBuilderService, BuilderServices.CustomRuleAnyServicesl.CommonLinqFilterRuleSetExpressionBuilderService>();
+        builder.Services.AddTransient<ICommonLinqExpressionCustomRuleAnyBuilderService, CommonLinqFilterRuleSetExpressionBuilderService>();
 
         // The default services are added after the custom builders. The assemblies argument is not
         // passed on.

@@ -4,7 +4,7 @@ using BuildingBlocks.CommonLinq.Abstractions;
 using BuildingBlocks.CommonLinq.Contracts;
 using BuildingBlocks.CommonLinq.Core.Services;
 
-namespace BuildingBlocks.CommonLinq.Custom.BuilderServices.CustomRuleAnyServicesl;
+namespace BuildingBlocks.CommonLinq.Custom.BuilderServices.CustomRuleAnyServices;
 
 /// <summary>
 /// Handles custom-any rules whose op is "FilterRuleSet", compared case-insensitively.
