@@ -38,13 +38,13 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
 
             // Every occurrence splits at once, so "a-b-c" yields one "-" set with three operands
             // in order.
-            var spllit = temp.Split(op);
+            var parts = temp.Split(op);
             var rules = outExpr.ExprRuleSet = new CommonLinqExpressionRuleSet
             {
                 Op = op
             };
 
-            foreach (var i in spllit)
+            foreach (var i in parts)
             {
                 rules.Rules.Add(
                     ConvertLegacyExpressionWithoutOpenAndClose(ctx, ctxDefaultExpression, i, keyPrefix + "M", converted));
@@ -72,7 +72,7 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
         // Escaped quotes are masked so they are not taken as delimiters; the masks are restored
         // inside literals.
         var temp = expressionString.Replace(@"\""", "_SKIP_Q2_").Replace(@"\'", "_SKIP_Q1_");
-        var countse = 0;
+        var keyCount = 0;
 
         if (temp.Contains('\'') || temp.Contains('\"'))
         {
@@ -84,32 +84,32 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
                     continue;
 
                 var openCloses = new List<string>();
-                var spllit = temp.Split(c);
+                var parts = temp.Split(c);
                 // Balanced quotes give an odd part count, e.g. "a'x'b" splits into three parts. An
                 // even count means a quote is unmatched.
-                if (spllit.Length % 2 == 0)
+                if (parts.Length % 2 == 0)
                     throw new ArgumentException($"Invalid Expression missing {c}open or close{c}", nameof(expressionString));
 
-                for (var i = 0; i < spllit.Length; i++)
+                for (var i = 0; i < parts.Length; i++)
                 {
                     // Odd parts lie inside quotes. Single-quoted content of exactly one character
                     // becomes a char; everything else becomes a string.
                     if (i % 2 == 1)
                     {
-                        spllit[i] = spllit[i].Replace("_SKIP_Q2_", "\\\"").Replace("_SKIP_Q1_", "\\'");
+                        parts[i] = parts[i].Replace("_SKIP_Q2_", "\\\"").Replace("_SKIP_Q1_", "\\'");
                         // string literal
-                        var expr3 = c != '\"'
-                            && spllit[i].Length <= 1 && spllit[i].Length != 0
-                            ? new CommonLinqExpression { ExprChar = spllit[i] }
-                            : new CommonLinqExpression { ExprString = spllit[i] };
+                        var literal = c != '\"'
+                            && parts[i].Length <= 1 && parts[i].Length != 0
+                            ? new CommonLinqExpression { ExprChar = parts[i] }
+                            : new CommonLinqExpression { ExprString = parts[i] };
                         // Keys look like "expr.C1". Their digits follow a letter, so the number
                         // pass leaves them alone.
-                        converted.Add($"{keyPrefix}{++countse}", expr3);
-                        openCloses.Add($"{keyPrefix}{countse}");
+                        converted.Add($"{keyPrefix}{++keyCount}", literal);
+                        openCloses.Add($"{keyPrefix}{keyCount}");
                     }
                     else
                     {
-                        openCloses.Add(spllit[i]);
+                        openCloses.Add(parts[i]);
                     }
                 }
 
@@ -132,20 +132,20 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
             // "(a+(b*c))" first turns "b*c" into a key, then the outer group into another key.
             do
             {
-                var spllit = temp.Split('(');
+                var parts = temp.Split('(');
                 var opens = new List<string>();
-                foreach (var c1 in spllit)
+                foreach (var c1 in parts)
                 {
                     if (c1.Contains(')'))
                     {
                         // The text up to the first ")" holds no "(", so it is an innermost group.
-                        var excludClose = c1[0..c1.IndexOf(')')];
-                        var exr = ConvertLegacyExpressionWithoutOpenAndClose(ctx, ctxDefaultExpression, excludClose,
-                            $"{keyPrefix}BE{++countse}",
+                        var excludeClose = c1[0..c1.IndexOf(')')];
+                        var groupExpr = ConvertLegacyExpressionWithoutOpenAndClose(ctx, ctxDefaultExpression, excludeClose,
+                            $"{keyPrefix}BE{++keyCount}",
                             converted);
 
-                        var keyInDict = $"{keyPrefix}{++countse}";
-                        converted.Add(keyInDict, exr);
+                        var keyInDict = $"{keyPrefix}{++keyCount}";
+                        converted.Add(keyInDict, groupExpr);
                         // Every part ends with the "(" that opens the next part; this group drops
                         // the one that opens it.
                         opens[^1] = opens[^1][0..^1];
@@ -166,9 +166,8 @@ public static class CustomCommonLinqLegacyStringMapperExtensions
         }
 
         // The remaining flat text is split on operators.
-        var exprReturn = ConvertLegacyExpressionWithoutOpenAndClose(ctx, ctxDefaultExpression, temp,
-            $"{keyPrefix}BE{countse}", converted);
-        return exprReturn;
+        return ConvertLegacyExpressionWithoutOpenAndClose(ctx, ctxDefaultExpression, temp,
+            $"{keyPrefix}BE{keyCount}", converted);
     }
 
     private static class NumberReplacerV2
