@@ -33,11 +33,11 @@ internal class CommonLinqFilterRuleExpressionBuilderService : AbstractCommonLinq
                 };
             }
 
-            var ex1_expr = await ex1.BuildExpressionAsync(context, cancellationToken).ConfigureAwait(false);
+            var left = await ex1.BuildExpressionAsync(context, cancellationToken).ConfigureAwait(false);
 
-            Expression? ex2_expr = null;
+            Expression? right = null;
 
-            // The value expression is optional. Without one, ex2_expr stays null, and the packed
+            // The value expression is optional. Without one, right stays null, and the packed
             // Value is passed to MakeComparison either way.
             if (string.IsNullOrEmpty(filterRule.ValueExpression) is false)
             {
@@ -50,12 +50,10 @@ internal class CommonLinqFilterRuleExpressionBuilderService : AbstractCommonLinq
                     }
                 };
 
-                ex2_expr = await ex2.BuildExpressionAsync(context, cancellationToken).ConfigureAwait(false);
+                right = await ex2.BuildExpressionAsync(context, cancellationToken).ConfigureAwait(false);
             }
 
-            var output = context.Services.GetRequiredService<ILegacyExpressionsBuilderAsAService>().MakeComparison(ex1_expr, filterRule.Operator, filterRule.Value, ex2_expr);
-
-            return output;
+            return context.Services.GetRequiredService<ILegacyExpressionsBuilderAsAService>().MakeComparison(left, filterRule.Operator, filterRule.Value, right);
 
         }
 
